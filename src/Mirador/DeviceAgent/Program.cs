@@ -8,7 +8,7 @@ namespace Mirador.DeviceAgent;
 
 internal sealed class AgentState : IDisposable
 {
-    private const string Server = "https://agent-server.example";
+    private static readonly string Server = Environment.GetEnvironmentVariable("MIRADOR_SERVER") ?? "https://agent-server.example";
     private readonly string statePath;
     private readonly DeviceIdentity identity;
     private readonly AgentApi api;

@@ -49,7 +49,7 @@ internal sealed class AgentState : IDisposable
         // Skips a tick while another request is running, so calls do not overlap and shared state
         // is not written concurrently.
         if (IsBusy) return;
-        if (IsApproved) await SendHeartbeatAsync(); else await RegisterOrRefreshAsync();
+        if (IsApproved) await RunAsync(SendHeartbeatAsync); else await RegisterOrRefreshAsync();
     }
 
     public async Task RequestVerificationAsync(string email)

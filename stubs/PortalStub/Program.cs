@@ -97,6 +97,8 @@ app.Run(async context =>
             device.State = Field("state");
             device.IdleSeconds = Field("idle_seconds");
             device.CommandAck = Field("command_ack");
+            // The employee is signed out once the computer acknowledges the sign-out.
+            if (device.CommandAck == "sign_out") device.CurrentEmployee = null;
             return (200, new { status = device.Status, command = device.Commands.Count > 0 ? device.Commands.Dequeue() : null, current_employee = device.CurrentEmployee, idle_warning_seconds = idleWarning, idle_lock_seconds = idleLock });
         case "/api/device/launch":
             device.CurrentEmployee = device.RequestedStaff;
@@ -123,11 +125,7 @@ _ = Task.Run(() =>
             foreach (var device in devices)
             {
                 if (command == "approve" && device.Status == "awaiting_approval") device.Status = "approved";
-                if (command is "lock" or "unlock" or "sign_out" or "require_full_login" && device.Status == "approved")
-                {
-                    device.Commands.Enqueue(command);
-                    if (command == "sign_out") device.CurrentEmployee = null;
-                }
+                if (command is "lock" or "unlock" or "sign_out" or "require_full_login" && device.Status == "approved") device.Commands.Enqueue(command);
                 if (command == "devices") Console.WriteLine($"{device.Id} status={device.Status} state={device.State} idle={device.IdleSeconds} employee={device.CurrentEmployee} ack={device.CommandAck}");
             }
             Console.WriteLine($"> {command}: done for {devices.Count} device(s)");

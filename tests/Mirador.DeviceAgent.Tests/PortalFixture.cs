@@ -143,13 +143,19 @@ public abstract class AgentTest : IDisposable
         }
     }
 
-    /// <summary>The staff email code, then the onsite code, as a person would enter them.</summary>
-    protected void Enrol()
+    /// <summary>The staff email and its code, as a person would enter them.</summary>
+    protected void VerifyEmail(string email = "ana.ruiz@mirador-hotel.example")
     {
-        Type("email", "ana.ruiz@mirador-hotel.example");
+        Type("email", email);
         Click("sendCode");
         Type("verificationCode", Portal.WaitFor("verification code is (\\d{6})"));
         Click("verify");
+    }
+
+    /// <summary>The email code, then the onsite code.</summary>
+    protected void Enrol()
+    {
+        VerifyEmail();
         Type("recoveryCode", Portal.WaitFor("onsite approval code for .*: (\\S+)"));
         Click("recover");
     }

@@ -126,10 +126,15 @@ internal static class DeviceMetadata
         }
     }
 
+    // Worked out once per run: reading the clocks again could put a boot time that lies near a
+    // 10-second boundary into the next bucket, and the portal would see another boot.
+    private static string? bootId;
+
     public static string BootId
     {
         get
         {
+            if (bootId is not null) return bootId;
             // Boot time is derived from uptime, e.g. now 1,700,000,123 s minus 123,000 ms of
             // uptime gives 1,700,000,000.
             var bootedAt = DateTimeOffset.UtcNow.AddMilliseconds(-Environment.TickCount64);
@@ -137,7 +142,7 @@ internal static class DeviceMetadata
             // Bucket boot time to absorb small system-clock changes across enrollment and heartbeats.
             long bucket = unixSeconds / 10 * 10;
             // Example: a boot at 1,700,000,007 s gives "windows-1700000000".
-            return $"windows-{bucket}";
+            return bootId = $"windows-{bucket}";
         }
     }
 

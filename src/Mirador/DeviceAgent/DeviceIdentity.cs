@@ -1,9 +1,7 @@
 using Microsoft.Win32;
-using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows.Forms;
 
 namespace Mirador.DeviceAgent;

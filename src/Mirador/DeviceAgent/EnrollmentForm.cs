@@ -1,13 +1,7 @@
 using System;
 using System.Linq;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace Mirador.DeviceAgent;
 
